@@ -71,11 +71,11 @@ namespace Microsoft.SqlServer.Dts.Runtime
     /// </summary>
     public class Variables
     {
-        private readonly List<Variable> _items = new List<Variable>();
+        private readonly Variable[] _items;
 
-        internal Variables(IEnumerable<Variable> items)
+        internal Variables(params Variable[] items)
         {
-            _items.AddRange(items);
+            _items = items;
         }
 
         public Variable this[int index]
@@ -111,7 +111,7 @@ namespace Microsoft.SqlServer.Dts.Runtime
             {
                 throw new KeyNotFoundException(string.Format("The variable '{0}' was not found.", variable));
             }
-            variables = new Variables(new[] { found });
+            variables = new Variables(found);
         }
     }
 
