@@ -152,7 +152,14 @@ namespace Evdelia.SqlServer.Dts.Tasks
 
                 variableDispenser.LockOneForRead(_sourceFile, ref vars);
 
-                sourceFile = vars[0].Value.ToString();
+                try
+                {
+                    sourceFile = vars[0].Value.ToString();
+                }
+                finally
+                {
+                    vars.Unlock();
+                }
             }
 
             return sourceFile;
@@ -172,7 +179,14 @@ namespace Evdelia.SqlServer.Dts.Tasks
 
                 variableDispenser.LockOneForRead(_targetFile, ref vars);
 
-                targetFile = vars[0].Value.ToString();
+                try
+                {
+                    targetFile = vars[0].Value.ToString();
+                }
+                finally
+                {
+                    vars.Unlock();
+                }
             }
 
             return targetFile;

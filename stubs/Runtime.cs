@@ -64,6 +64,8 @@ namespace Microsoft.SqlServer.Dts.Runtime
     public class Variable
     {
         public object Value { get; set; }
+
+        internal int Locks;
     }
 
     /// <summary>
@@ -81,6 +83,17 @@ namespace Microsoft.SqlServer.Dts.Runtime
         public Variable this[int index]
         {
             get { return _items[index]; }
+        }
+
+        /// <summary>
+        /// Releases the locks that this collection holds.
+        /// </summary>
+        public void Unlock()
+        {
+            foreach (Variable item in _items)
+            {
+                item.Locks--;
+            }
         }
     }
 
@@ -106,12 +119,34 @@ namespace Microsoft.SqlServer.Dts.Runtime
 
         public void LockOneForRead(string variable, ref Variables variables)
         {
+            Variable found = Find(variable);
+            found.Locks++;
+            variables = new Variables(found);
+        }
+
+        /// <summary>
+        /// Locks a variable for writing, as a later task does; the runtime waits for the read
+        /// locks to be released, and this stand-in refuses at once instead.
+        /// </summary>
+        public void LockOneForWrite(string variable, ref Variables variables)
+        {
+            Variable found = Find(variable);
+            if (found.Locks > 0)
+            {
+                throw new InvalidOperationException(string.Format("The variable '{0}' is locked for reading.", variable));
+            }
+            found.Locks++;
+            variables = new Variables(found);
+        }
+
+        private Variable Find(string variable)
+        {
             Variable found;
             if (!_variables.TryGetValue(variable, out found))
             {
                 throw new KeyNotFoundException(string.Format("The variable '{0}' was not found.", variable));
             }
-            variables = new Variables(found);
+            return found;
         }
     }
 

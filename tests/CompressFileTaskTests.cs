@@ -182,9 +182,17 @@ namespace Evdelia.SqlServer.Dts.Tasks.Tests
                 TargetFile = "User::Target"
             };
 
+            task.ValidateFileExists = true;
             Assert.Equal(DTSExecResult.Success, Validate(task));
             Assert.Equal(DTSExecResult.Success, Execute(task));
             Assert.Equal(Content, Gunzip(Path.Combine(_folder, "copy of a.csv.gz")));
+
+            // The task releases its read locks, so a later task can lock the variables for writing.
+            Variables locked = null;
+            _variables.LockOneForWrite("User::Source", ref locked);
+            locked.Unlock();
+            _variables.LockOneForWrite("User::Target", ref locked);
+            locked.Unlock();
 
             // A variable that the package lacks at run time fails the task instead of escaping.
             task.SourceFile = "User::Unknown";
