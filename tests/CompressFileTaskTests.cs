@@ -179,10 +179,10 @@ namespace Evdelia.SqlServer.Dts.Tasks.Tests
                 IsSourceFileVariable = true,
                 SourceFile = "User::Source",
                 IsTargetFileVariable = true,
-                TargetFile = "User::Target"
+                TargetFile = "User::Target",
+                ValidateFileExists = true
             };
 
-            task.ValidateFileExists = true;
             Assert.Equal(DTSExecResult.Success, Validate(task));
             Assert.Equal(DTSExecResult.Success, Execute(task));
             Assert.Equal(Content, Gunzip(Path.Combine(_folder, "copy of a.csv.gz")));
