@@ -97,7 +97,7 @@ namespace Evdelia.SqlServer.Dts.Tasks.Compression
 			this.Name = "CompressFileTaskUIForm";
 			this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Show;
 			this.Text = "Compress File";
-			this.Load += new System.EventHandler(this.SetVariableTaskUIForm_Load);
+			this.Load += new System.EventHandler(this.CompressFileTaskUIForm_Load);
 			this.ResumeLayout(false);
 			this.PerformLayout();
 
@@ -117,7 +117,7 @@ namespace Evdelia.SqlServer.Dts.Tasks.Compression
 		/// Each load builds a fresh copy of the task's settings for the grid, and edits stay in
 		/// that copy until OK is pressed.
 		/// </summary>
-		private void SetVariableTaskUIForm_Load(object sender, EventArgs e)
+		private void CompressFileTaskUIForm_Load(object sender, EventArgs e)
 		{
 			_properties = new CompressFileTaskDesignerProperties(_host);
 			_grid.SelectedObject = _properties;
