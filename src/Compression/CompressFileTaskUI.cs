@@ -71,7 +71,7 @@ namespace Evdelia.SqlServer.Dts.Tasks.Compression
 			this._linkEvdelia.TabIndex = 7;
 			this._linkEvdelia.TabStop = true;
 			this._linkEvdelia.Text = "www.filetools.example";
-			this._linkEvdelia.LinkClicked += new LinkLabelLinkClickedEventHandler(linkLabel1_LinkClicked);
+			this._linkEvdelia.LinkClicked += new LinkLabelLinkClickedEventHandler(_linkEvdelia_LinkClicked);
 			// 
 			// _grid
 			// 
@@ -141,7 +141,7 @@ namespace Evdelia.SqlServer.Dts.Tasks.Compression
 		/// <summary>
 		/// Opens the task's website
 		/// </summary>
-		private void linkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+		private void _linkEvdelia_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 		{
 			Process.Start("http://www.filetools.example/");
 		}
